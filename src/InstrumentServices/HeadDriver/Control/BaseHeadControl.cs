@@ -458,8 +458,6 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
             Logger.Debug($"Setting {this} trigger DAC threshold value to {value}");
             HeadPlatform.Platform.InstrumentServices.GetRhController(_headInst).SetTriggerDac(RhTrigDacType.DacA, value);
 
-            // UpdateTriggerDacThreshold has an empty body, so only the hardware write above takes
-            // effect.
             UpdateTriggerDacThreshold(value);
         }
 
@@ -486,6 +484,8 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
 
         public void UpdateTriggerDacThreshold(uint value)
         {
+            Logger.Debug($"Updating {this} trigger DAC threshold value to {value}");
+            HeadPlatform.Platform.InstrumentServices.GetRhController(_headInst).SetTriggerDac(RhTrigDacType.DacA, value);
         }
 
         public sbyte GetModemRssi()
