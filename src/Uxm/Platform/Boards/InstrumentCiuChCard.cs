@@ -86,7 +86,7 @@ namespace Keysight.Uxm.Platform.Boards
         public bool WriteModem(Int32 channel, UInt16 reg, Byte[] data)
         {
             int dataSize = data.Length;
-            string bytes = String.Format(",%{dataSize}b", data);
+            string bytes = "," + Convert.ToHexString(data);
             string cmd = String.Format("CHCARD:MODEM:WR? {0},{1},{2}", channel, reg, dataSize);
 
             // An empty array sends only the header with a count of 0 and no data block.
