@@ -40,7 +40,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Example
             try
             {
                 head.Configure(rf, Direction.Transmit, frequency, power, 0);
-                Console.WriteLine($"Gain: {head.GetGains(rf, Direction.Transmit, frequency, power)} dB");
+                Console.WriteLine($"Gain: {head.GetGains(rf, Direction.Transmit, frequency, power):0.###} dB");
                 Console.WriteLine($"Mode: {head.GetMode(rf)}");
                 Console.WriteLine($"Model: {head.Driver.HeadConfig.Model}");
                 Console.WriteLine($"Version: {head.Driver.HeadConfig.Version}");
