@@ -18,8 +18,7 @@ namespace Keysight.UXM.Platform.CIU
     public enum ModemTestMode
     {
         Normal,
-        ContinuousTx,
-        ContinuousRx
+        ContinuousTx
     }
 
     /// <summary>The modem link to the head on one CIU RRH channel.</summary>

@@ -14,7 +14,6 @@ namespace Keysight.InstrumentServices.Common.Domain
 {
     public interface IHardware
     {
-        string SerialNumber { get; set; }
     }
 
     /// <summary>A card and channel of a CIU; equal by value.</summary>

@@ -109,8 +109,7 @@ namespace Keysight.ObtPhysics.NG.E7760x
     {
         Tx = 1,
         Rx = 2,
-        Trigger,
-        NegTrigger
+        Trigger
     }
 
     public enum RhIfPortConfig

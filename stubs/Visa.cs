@@ -26,8 +26,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.VisaIO
             VI_SUCCESS = 0,
             VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011),
             VI_ERROR_INV_OBJECT = unchecked((int)0xBFFF000E),
-            VI_ERROR_TMO = unchecked((int)0xBFFF0015),
-            VI_ERROR_INV_FMT = unchecked((int)0xBFFF003F)
+            VI_ERROR_TMO = unchecked((int)0xBFFF0015)
         }
 
         public enum applicationConstants
