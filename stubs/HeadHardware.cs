@@ -199,7 +199,7 @@ namespace Keysight.ObtPhysics.NG.E7760x
                 throw new ProtocolException($"The modem of head {instance} is not ready.");
             }
 
-            AssemblyHeader = Encoding.ASCII.GetString(Read(HeadMemory.HeaderRegister, HeaderSize)).TrimEnd('\0');
+            AssemblyHeader = ReadAssemblyHeader();
         }
 
         public RHSession CreateSession(uint id)
@@ -210,6 +210,11 @@ namespace Keysight.ObtPhysics.NG.E7760x
         public void Dispose()
         {
             disposed = true;
+        }
+
+        internal string ReadAssemblyHeader()
+        {
+            return Encoding.ASCII.GetString(Read(HeadMemory.HeaderRegister, HeaderSize)).TrimEnd('\0');
         }
 
         internal unsafe byte[] Read(ushort register, int size)
@@ -289,6 +294,11 @@ namespace Keysight.ObtPhysics.NG.E7760x
             {
                 return -1;
             }
+        }
+
+        internal string ReadAssemblyHeader()
+        {
+            return hardware.ReadAssemblyHeader();
         }
 
         internal byte[] Read(ushort register, int size)
@@ -468,7 +478,7 @@ namespace Keysight.ObtPhysics.NG.E7760x
 
         public string GetAssemblyHeader()
         {
-            return Encoding.ASCII.GetString(session.Read(HeadMemory.HeaderRegister, 128)).TrimEnd('\0');
+            return session.ReadAssemblyHeader();
         }
 
         public void SetRfPower(bool on)
