@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Keysight.InstrumentServices.Common;
 using Keysight.InstrumentServices.Common.Domain;
 using Keysight.InstrumentServices.HeadDriver.Calibration;
@@ -125,6 +126,11 @@ namespace Keysight.InstrumentServices.HeadDriver.Tests
             // Less gain at the upper band edge: 1.5 dB at 400 MHz and a 0.2 dB tilt.
             Assert.Equal(0.0484, flatness[50_000_000], 4);
             Assert.Equal(800e6, head.GetBandwidth(rf, Frequency));
+
+            // A half-hertz step rounds to 0 and is taken as 1 Hz, the offsets being whole hertz.
+            var fine = Task.Run(() => head.GetSpectralFlatness(rf, direction, Frequency, 4, 0.5));
+            Assert.True(fine.Wait(5000));
+            Assert.Equal(new[] { -2, -1, 0, 1, 2 }, fine.Result.Keys.OrderBy(k => k));
         }
 
         [Fact]

@@ -773,7 +773,8 @@ namespace Keysight.InstrumentServices.HeadDriver
                 centralFreqGain = 20 * Math.Log10(HeadPlatform.Platform.QueryFlatness(Id, _dcCompensationResult, 0).Mag());
             }
 
-            int step = Convert.ToInt32(freqStep);
+            // Offsets are whole hertz, so a step that rounds to 0 Hz is taken as 1 Hz.
+            int step = Math.Max(1, Convert.ToInt32(freqStep));
             while (index <= limInf)
             {
                 UpdateSpectralFlatnessData(index, centralFreqGain, direction);
