@@ -200,7 +200,7 @@ namespace Keysight.InstrumentServices.CiuDriverWrapper
         /// <summary>
         /// One SCPI client of the CIU. Replies are "0" (with ",data" where the command reads) or,
         /// on error, "code,": 1 no such card or channel, 2 the head does not answer, 3 a malformed
-        /// command. A wait replies 2 when the modem is ready and 0 when not.
+        /// command. A wait replies 1 when the modem is ready and 0 when not.
         /// </summary>
         internal class ScpiSession
         {
@@ -249,7 +249,7 @@ namespace Keysight.InstrumentServices.CiuDriverWrapper
                             return "0";
 
                         case "CHCARD:MODEM:WAIT?":
-                            return Channel(args[0]).Unplugged ? "0,0" : "0,2";
+                            return Channel(args[0]).Unplugged ? "0,0" : "0,1";
 
                         default:
                             return "3,";

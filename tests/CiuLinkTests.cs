@@ -16,6 +16,8 @@ namespace Keysight.InstrumentServices.HeadDriver.Tests
         {
             var rig = new Rig(new[] { Rig.OtherHeader }, offersRrhChannels: false);
             var head = rig.Heads[0];
+            // The CIU answers a ready modem's wait with status 1.
+            CiuProxy.GetInstance(head.Driver.HeadConfig, 0, null).Open((uint)DeviceType.REMOTEHEAD, 0).Init();
 
             head.Open();
             rig.BuildPlatform();

@@ -540,8 +540,8 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                         string.Format("Modem read error {0}.", error));
                 }
 
-                // A status above 1 counts as ready; 0 and 1 both count as not ready.
-                return status > 1;
+                // Any non-zero status counts as ready; 0 counts as not ready.
+                return status != 0;
             }
             else
             {
