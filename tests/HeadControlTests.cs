@@ -255,5 +255,22 @@ namespace Keysight.InstrumentServices.HeadDriver.Tests
 
             Assert.True(SpinWait.SpinUntil(() => driver.State == InstrumentState.Stopped, 5000));
         }
+
+        [Fact]
+        public void MonitorReportsALostHeadAfterTheDriverIsReopened()
+        {
+            var rig = new Rig(new[] { Rig.OtherHeader });
+            var driver = (BaseHeadDriver)rig.Heads[0].Driver;
+            rig.Heads[0].Open();
+            rig.BuildPlatform();
+            rig.Heads[0].Close();
+            rig.Heads[0].Open();
+            rig.Memory(0).Unplugged = true;
+
+            // The driver's own monitor polls every 10 s.
+            driver.p1Monitor.MonitorConnection = true;
+
+            Assert.True(SpinWait.SpinUntil(() => driver.State == InstrumentState.Stopped, 15000));
+        }
     }
 }

@@ -76,7 +76,7 @@ namespace Keysight.InstrumentServices.HeadDriver
             }
 
             // Created and subscribed here, so disconnect events are wired before Open. Close and
-            // the disconnect handlers unhook them.
+            // the disconnect handlers close and unhook it, and Open makes a new one.
             p1Monitor = new HeadMonitor(this, 10000.0);
             p1Monitor.Disconnected += OnHeadDisconnected;
             p1Monitor.LO_Disconnected += OnLODisconnected;
@@ -227,6 +227,10 @@ namespace Keysight.InstrumentServices.HeadDriver
             }
 
             cancellationTokenSource = new CancellationTokenSource();
+
+            p1Monitor = new HeadMonitor(this, 10000.0);
+            p1Monitor.Disconnected += OnHeadDisconnected;
+            p1Monitor.LO_Disconnected += OnLODisconnected;
 
             EventLogger.SendAssertEventMsg(Messages.InstServiceHardwareInitializationLogCode, AssertState.Started, HeadName);
             // This overload raises the event without updating the stored state; the retry loop
