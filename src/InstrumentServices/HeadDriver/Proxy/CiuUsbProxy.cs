@@ -91,7 +91,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                 return;
             }
 
-            // Opens the session at most once; the argument is not used.
+            // Opens the session unless it is already open; the argument is not used.
             openPort(false);
 
             Logger.Debug($"Open: Opening CHCARD {ciuCard}");
@@ -142,9 +142,12 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
             // Wait for head to be in the "Initialized and CPRI lock" state
             Thread.Sleep(10000);
 
-            // The session is closed here, but Connected stays true, so a second Open skips viOpen
-            // and uses the closed session id.
+            // The session is closed here and Connected cleared, so a second Open opens a new one.
             AgVisa32.viClose(scpiSessionId);
+            lock (internalLock)
+            {
+                Connected = false;
+            }
         }
 
 
