@@ -807,7 +807,7 @@ namespace Keysight.InstrumentServices.HeadDriver
         /// <param name="args"></param>
         protected virtual void OnStateChanged(InstrumentStateChangedEventArgs args)
         {
-            Logger.Warning($"{this} has reported new state {state}");
+            Logger.Warning($"{this} has reported new state {args.State}");
 
             this.StateChanged?.Invoke(this, args);
         }

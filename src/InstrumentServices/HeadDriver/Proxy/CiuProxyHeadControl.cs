@@ -502,8 +502,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                 {
                     // Every raw VISA write is a query, and its status must be read so the next
                     // command does not read a stale reply.
-                    VisaRead("%d", out error);
-                    if (error != 0)
+                    if (!VisaRead("%d", out error) || error != 0)
                     {
                         Logger.Error(string.Format("Modem read error, error code: {0}", error));
                         throw new ApplicationException(
@@ -550,8 +549,8 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
         }
 
         /// <summary>
-        /// Failures are only logged and reported through the return value, which callers ignore, so
-        /// the caller sees the out value that viScanf left.
+        /// Failures are logged and reported through the return value, which only the modem write
+        /// checks, so other callers see the out value that viScanf left.
         /// </summary>
         private bool VisaRead(String msgFrmt, out byte data)
         {
