@@ -74,12 +74,6 @@ namespace Keysight.InstrumentServices.HeadDriver
             {
                 Id = Id / 2;
             }
-
-            // Created and subscribed here, so disconnect events are wired before Open. Close and
-            // the disconnect handlers close and unhook it, and Open makes a new one.
-            p1Monitor = new HeadMonitor(this, 10000.0);
-            p1Monitor.Disconnected += OnHeadDisconnected;
-            p1Monitor.LO_Disconnected += OnLODisconnected;
         }
 
         #endregion
@@ -228,6 +222,8 @@ namespace Keysight.InstrumentServices.HeadDriver
 
             cancellationTokenSource = new CancellationTokenSource();
 
+            // Made and subscribed on each open, so disconnect events are wired before monitoring
+            // starts. Close and the disconnect handlers close and unhook it.
             p1Monitor = new HeadMonitor(this, 10000.0);
             p1Monitor.Disconnected += OnHeadDisconnected;
             p1Monitor.LO_Disconnected += OnLODisconnected;
