@@ -268,7 +268,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Tests
             rig.Memory(0).Unplugged = true;
 
             // The driver's own monitor polls every 10 s.
-            driver.p1Monitor.MonitorConnection = true;
+            driver._headMonitor.MonitorConnection = true;
 
             Assert.True(SpinWait.SpinUntil(() => driver.State == InstrumentState.Stopped, 15000));
         }

@@ -31,7 +31,7 @@ namespace Keysight.InstrumentServices.HeadDriver
         private RHHardwareControl _headHardwareControl;
         protected BaseHeadControl _headControl;
         private CancellationTokenSource cancellationTokenSource;
-        internal HeadMonitor p1Monitor;
+        internal HeadMonitor _headMonitor;
         private RhUcCompensatorResult _ucCompensationResult;
         private RhDcCompensatorResult _dcCompensationResult;
         private const string MSG_BLANK = ""; 
@@ -224,9 +224,9 @@ namespace Keysight.InstrumentServices.HeadDriver
 
             // Made and subscribed on each open, so disconnect events are wired before monitoring
             // starts. Close and the disconnect handlers close and unhook it.
-            p1Monitor = new HeadMonitor(this, 10000.0);
-            p1Monitor.Disconnected += OnHeadDisconnected;
-            p1Monitor.LO_Disconnected += OnLODisconnected;
+            _headMonitor = new HeadMonitor(this, 10000.0);
+            _headMonitor.Disconnected += OnHeadDisconnected;
+            _headMonitor.LO_Disconnected += OnLODisconnected;
 
             EventLogger.SendAssertEventMsg(Messages.InstServiceHardwareInitializationLogCode, AssertState.Started, HeadName);
             // This overload raises the event without updating the stored state; the retry loop
@@ -283,7 +283,7 @@ namespace Keysight.InstrumentServices.HeadDriver
 
                     // Monitoring is enabled only once the control exists, and only if the subclass
                     // asks for it.
-                    p1Monitor.MonitorConnection = MonitorConnection;
+                    _headMonitor.MonitorConnection = MonitorConnection;
 
                     success = true;
                 }
@@ -330,10 +330,10 @@ namespace Keysight.InstrumentServices.HeadDriver
 
                 // Handlers are removed before closing the monitor, so no disconnect event reaches
                 // a closed driver.
-                p1Monitor.MonitorConnection = false;
-                p1Monitor.Disconnected -= OnHeadDisconnected;
-                p1Monitor.LO_Disconnected -= OnLODisconnected;
-                p1Monitor.Close();
+                _headMonitor.MonitorConnection = false;
+                _headMonitor.Disconnected -= OnHeadDisconnected;
+                _headMonitor.LO_Disconnected -= OnLODisconnected;
+                _headMonitor.Close();
 
                 Logger.Info($"{HeadName} disconnected");
                 State = InstrumentState.Closed;
@@ -358,9 +358,9 @@ namespace Keysight.InstrumentServices.HeadDriver
             // Monitoring is paused around each hardware call and then set to the subclass's
             // MonitorConnection value, not the previous one. If the call throws, monitoring stays
             // off.
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.PowerOn();
-            p1Monitor.MonitorConnection = MonitorConnection; 
+            _headMonitor.MonitorConnection = MonitorConnection; 
         }
 
         /// <summary>
@@ -374,9 +374,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.PowerOff();
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         /// <summary>
@@ -393,9 +393,9 @@ namespace Keysight.InstrumentServices.HeadDriver
 
             try
             {
-                p1Monitor.MonitorConnection = false;
+                _headMonitor.MonitorConnection = false;
                 _headControl.SetMode(mode);
-                p1Monitor.MonitorConnection = MonitorConnection;
+                _headMonitor.MonitorConnection = MonitorConnection;
             }
             catch(InvalidOperationException)
             {
@@ -416,9 +416,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return HeadMode.Unknown;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             var mode = _headControl.GetMode();
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
             return mode;
         }
 
@@ -484,7 +484,7 @@ namespace Keysight.InstrumentServices.HeadDriver
                     throw new ArgumentOutOfRangeException($"{HeadName} frequency {headFreq} Hz is out of valid range {FrequencyRange} Hz.");
                 }
 
-                p1Monitor.MonitorConnection = false;
+                _headMonitor.MonitorConnection = false;
                 // The result is kept in _dcCompensationResult for later Rx spectral flatness
                 // queries. Its hardware settings are then applied through the platform controller.
                 _dcCompensationResult = _headControl.UpdateRhGain(headFreq, eip, papr, headPort, connectorPath, tempCompensation);
@@ -493,7 +493,7 @@ namespace Keysight.InstrumentServices.HeadDriver
                 HeadPlatform.Platform.InstrumentServices.GetRhController(Id).SetAtten(_dcCompensationResult.HwSettings);
 
                 Logger.Debug($"RRH gain: {_dcCompensationResult.RhGain} dB, RRH Temp Compensated offset Gain: {_dcCompensationResult.RhTempCompGain} dB.");
-                p1Monitor.MonitorConnection = MonitorConnection;
+                _headMonitor.MonitorConnection = MonitorConnection;
             }
 
             return result;
@@ -517,7 +517,7 @@ namespace Keysight.InstrumentServices.HeadDriver
                 throw new InvalidOperationException();
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             // The result is kept in _ucCompensationResult for later Tx spectral flatness queries.
             // SetTxGain cannot return null here because Connected was checked above.
             _ucCompensationResult = SetTxGain(centralFreq, targetPower, papr, headPort, connectorPath, tempCompensation);
@@ -540,7 +540,7 @@ namespace Keysight.InstrumentServices.HeadDriver
                 Logger.Warning($"Maximum RF power at {outConnector.Id} output reached!!");
             }
 
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
             // Returns the offset from the compensated IF power to the target. For a target of -10
             // dB and an IfPower of -25 dB this gives 15.
             return targetPower - _ucCompensationResult.IfPower;
@@ -606,9 +606,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.SetLoopbackInternalPath(status);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public double MeasureDetectorLevel(Direction direction)
@@ -620,9 +620,9 @@ namespace Keysight.InstrumentServices.HeadDriver
             }
             else
             {
-                p1Monitor.MonitorConnection = false;
+                _headMonitor.MonitorConnection = false;
                 level = _headControl.MeasureDetectorLevel(direction);
-                p1Monitor.MonitorConnection = MonitorConnection;
+                _headMonitor.MonitorConnection = MonitorConnection;
             }
 
             return level;
@@ -637,9 +637,9 @@ namespace Keysight.InstrumentServices.HeadDriver
             }
             else
             {
-                p1Monitor.MonitorConnection = false;
+                _headMonitor.MonitorConnection = false;
                 gain = _headControl.GetInternalLoopbackPathGain(frequency);
-                p1Monitor.MonitorConnection = MonitorConnection;
+                _headMonitor.MonitorConnection = MonitorConnection;
             }
 
             return gain;
@@ -656,9 +656,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.SetAttModOffset(headIndex, offset);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void WriteLatch(string latchName, ulong value)
@@ -669,9 +669,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
+            _headMonitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
             _headControl.WriteLatch(latchName, value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void WriteLatchLock(string latchName, bool value)
@@ -682,9 +682,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
+            _headMonitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
             _headControl.WriteLatchLock(latchName, value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void ReadLatch(string latchName, out ulong value)
@@ -696,9 +696,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
+            _headMonitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
             _headControl.ReadLatch(latchName, out value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void ReadLatchLock(string latchName, out bool value)
@@ -710,9 +710,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
+            _headMonitor.MonitorConnection = false; // preventing head from detecting the host dissapearance
             _headControl.ReadLatchLock(latchName, out value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
         #endregion [ LatchOperations ]
 
@@ -894,9 +894,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.SetTriggerDacThreshold(value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void MeasureTriggerDacNoise(out uint lowDac, out uint highDac)
@@ -909,9 +909,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.MeasureTriggerDacNoise(out lowDac, out highDac);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void UpdateTriggerDacThreshold(uint value)
@@ -922,9 +922,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.UpdateTriggerDacThreshold(value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         /// <summary>
@@ -941,13 +941,13 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return null;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             list[0] = _headControl.GetModemRssi();
             list[1] = _headControl.GetModemCiuRssi();
 
             Logger.Debug($"Measure RSSI {list[0]} dBm for head {HeadName}");
             Logger.Debug($"Measure RSSI {list[1]} dBm for CIU modem");
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
             return list;
         }
 
@@ -978,9 +978,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             RhSession.RhControl.SetModemDebugMode(RhSession, modemTestMode);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void UpdateFirmware(string filePath)
@@ -991,9 +991,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.UpdateFirmware(filePath);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void SetIfPeakTarget(int headIfTargetValue)
@@ -1004,7 +1004,7 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
 
 
             // Only -15, -10, -5 and 0 are accepted. Any other value throws here, after monitoring
@@ -1014,7 +1014,7 @@ namespace Keysight.InstrumentServices.HeadDriver
             Logger.Warning($"{HeadName} New IF peak target value {headIfTargetValue} has been defined");
             // The head receives the enum's underlying value, not headIfTargetValue itself.
             _headControl.SetIfPeakTarget((int)value);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         public void SetModemTxPower(int power)
@@ -1025,9 +1025,9 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             _headControl.SetModemTxPower(power);
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
         }
 
         /// <summary>
@@ -1044,13 +1044,13 @@ namespace Keysight.InstrumentServices.HeadDriver
                 return null;
             }
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
             // Raw levels are scaled by 0.001 with no offset, so a reading of 1500 becomes 1.5 V.
             list[0] = formatValue(_headControl.GetLoTxLevel(), 0.001, 0);
             list[1] = formatValue(_headControl.GetLoRxLevel(), 0.001, 0);
             Logger.Debug($"LO TX Level = {list[0]}V, LO RX Level = {list[1]}V for head {HeadName}");
 
-            p1Monitor.MonitorConnection = MonitorConnection;
+            _headMonitor.MonitorConnection = MonitorConnection;
             return list;
 
         }
@@ -1078,11 +1078,11 @@ namespace Keysight.InstrumentServices.HeadDriver
 
             // The monitor is stopped and unhooked, but _headControl is kept. Connected stays true,
             // so Open returns early until Close runs.
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
 
-            p1Monitor.Disconnected -= OnHeadDisconnected;
-            p1Monitor.LO_Disconnected -= OnLODisconnected;
-            p1Monitor.Close();
+            _headMonitor.Disconnected -= OnHeadDisconnected;
+            _headMonitor.LO_Disconnected -= OnLODisconnected;
+            _headMonitor.Close();
         }
 
         /// <summary>
@@ -1099,11 +1099,11 @@ namespace Keysight.InstrumentServices.HeadDriver
             OnStateChanged(new InstrumentStateChangedEventArgs(InstrumentState.Stopped, "LO signal lost.Verify clock input source"));
             State = InstrumentState.Stopped;
 
-            p1Monitor.MonitorConnection = false;
+            _headMonitor.MonitorConnection = false;
 
-            p1Monitor.Disconnected -= OnHeadDisconnected;
-            p1Monitor.LO_Disconnected -= OnLODisconnected;
-            p1Monitor.Close();
+            _headMonitor.Disconnected -= OnHeadDisconnected;
+            _headMonitor.LO_Disconnected -= OnLODisconnected;
+            _headMonitor.Close();
         }
 
         public override string ToString()
