@@ -747,12 +747,11 @@ namespace Keysight.InstrumentServices.HeadDriver
                 throw new ArgumentOutOfRangeException("freqStep", "Frequency step cannot be less or equal than zero.");
             }
 
-            // limSup is the negative (lower) end despite its name. With bw 100 and freqStep 10 the
-            // offsets are -50, -40, ... 50. Convert.ToInt32 rounds half to even, so a bw of 5
-            // gives bounds -2 and 2.
-            int limSup = -Convert.ToInt32(bw / 2);
-            int limInf = Convert.ToInt32(bw / 2);
-            int index = limSup;
+            // With bw 100 and freqStep 10 the offsets are -50, -40, ... 50. Convert.ToInt32
+            // rounds half to even, so a bw of 5 gives bounds -2 and 2.
+            int limInf = -Convert.ToInt32(bw / 2);
+            int limSup = Convert.ToInt32(bw / 2);
+            int index = limInf;
             double centralFreqGain;
             // Any direction other than Rx is treated as Tx here. GetCompensatorConfig does the
             // reverse and treats anything other than Tx as Rx.
@@ -775,7 +774,7 @@ namespace Keysight.InstrumentServices.HeadDriver
 
             // Offsets are whole hertz, so a step that rounds to 0 Hz is taken as 1 Hz.
             int step = Math.Max(1, Convert.ToInt32(freqStep));
-            while (index <= limInf)
+            while (index <= limSup)
             {
                 UpdateSpectralFlatnessData(index, centralFreqGain, direction);
                 index += step;
