@@ -27,7 +27,7 @@ namespace Keysight.InstrumentServices.HeadDriver
 
         // Holds the name of the current stage, so a failure message says which stage broke; the
         // wrapped exception keeps only the inner message.
-        string test = "Creating RRH Drivers";
+        string stage = "Creating RRH Drivers";
 
         try
         {
@@ -36,11 +36,11 @@ namespace Keysight.InstrumentServices.HeadDriver
             head.Open();
           }
 
-          test = "Creating Head Platform";
+          stage = "Creating Head Platform";
 
           HeadPlatform.BuildPlatform(this.heads.Select(c => c.Driver).ToList());
 
-          test = "Initializing Head State";
+          stage = "Initializing Head State";
 
           foreach (var head in this.heads)
           {
@@ -79,7 +79,7 @@ namespace Keysight.InstrumentServices.HeadDriver
         catch (Exception e)
         {
           Logger.Error($"Head container Open Exception generated: {e}");
-          throw new Exception(test + " Error: " + e.Message);
+          throw new Exception(stage + " Error: " + e.Message);
         }
       }
     }
