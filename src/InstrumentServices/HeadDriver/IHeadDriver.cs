@@ -108,7 +108,7 @@ namespace Keysight.InstrumentServices.HeadDriver
         /// </summary>
         double Adjust(Connector outConnector, double centralFreq, double targetPower, double papr, int headPort, string connectorPath, bool tempCompensation);
 
-        double GetTargetPowerDetectorCal(double frequency, double parp, Direction direction);
+        double GetTargetPowerDetectorCal(double frequency, double papr, Direction direction);
 
         double GetDetectorTargetLevel(double frequency, Direction direction);
 
