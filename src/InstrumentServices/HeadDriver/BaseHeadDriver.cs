@@ -1045,8 +1045,8 @@ namespace Keysight.InstrumentServices.HeadDriver
 
             _headMonitor.MonitorConnection = false;
             // Raw levels are scaled by 0.001 with no offset, so a reading of 1500 becomes 1.5 V.
-            list[0] = formatValue(_headControl.GetLoTxLevel(), 0.001, 0);
-            list[1] = formatValue(_headControl.GetLoRxLevel(), 0.001, 0);
+            list[0] = ScaleValue(_headControl.GetLoTxLevel(), 0.001, 0);
+            list[1] = ScaleValue(_headControl.GetLoRxLevel(), 0.001, 0);
             Logger.Debug($"LO TX Level = {list[0]}V, LO RX Level = {list[1]}V for head {HeadName}");
 
             _headMonitor.MonitorConnection = MonitorConnection;
@@ -1113,14 +1113,9 @@ namespace Keysight.InstrumentServices.HeadDriver
         /// <summary>
         /// Linear scaling: value times scale plus offset.
         /// </summary>
-        private double formatValue(double signedVal, double m_scaleFactor, double m_offset)
+        private double ScaleValue(double signedVal, double scaleFactor, double offset)
         {
-            double scaledValue;
-
-            scaledValue = (signedVal * m_scaleFactor) + m_offset;
-
-            return scaledValue;
-
+            return (signedVal * scaleFactor) + offset;
         }
 
         /// <summary>
