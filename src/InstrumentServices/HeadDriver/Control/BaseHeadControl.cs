@@ -298,7 +298,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
             var txFilterStart = -1 * txFilterWidth / 2;
             var txBin = txFilterWidth / 255;
 
-            this.txChannelFilter = new double[(int)channelFilterTaps];
+            this.txChannelFilter = new double[channelFilterTaps];
             for (int i = 0; i < channelFilterTaps; i++)
             {
                 // The offset is cut to an int in Hz before the query. A magnitude of 0 gives
@@ -361,7 +361,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
             var rxFilterStart = -1 * rxFilterWidth / 2;
             var rxBin = rxFilterWidth / 255;
 
-            this.rxChannelFilter = new double[(int)channelFilterTaps];
+            this.rxChannelFilter = new double[channelFilterTaps];
             for (int i = 0; i < channelFilterTaps; i++)
             {
                 this.rxChannelFilter[i] = 20 * Math.Log10(HeadPlatform.Platform.QueryFlatness(_headInst, resultDc, (int)(rxFilterStart + i * rxBin)).Mag());

@@ -172,7 +172,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
                 adcValue += System.Convert.ToDouble(detector.Value);
             }
 
-            adcValue = System.Convert.ToDouble(adcValue / times) / 1000;
+            adcValue = adcValue / times / 1000;
 
             Logger.Debug($"{this} detector ({detector.Name}) level is {adcValue} Volts");
 

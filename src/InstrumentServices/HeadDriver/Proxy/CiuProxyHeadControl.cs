@@ -429,7 +429,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                     // is only sent after dataSize; the return values of these writes are not
                     // checked.
                     VisaWrite("CHCARD:MODEM:RD? %d,", CiuChannel);
-                    VisaWrite("%d,", (Int32)reg);
+                    VisaWrite("%d,", reg);
                     VisaWrite("%d\n", (Int32)dataSize);
 
                     // The reply is an error code, a comma, then hex text read up to the terminator
@@ -457,7 +457,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                 {
                     // With a channel object, data is replaced by the array the object returns; the
                     // copy below needs it to hold at least dataSize bytes.
-                    CiuRrhChannel.ReadModem((int)reg, Convert.ToInt32(dataSize), out data);
+                    CiuRrhChannel.ReadModem(reg, Convert.ToInt32(dataSize), out data);
                 }
                 Marshal.Copy(data, 0, (IntPtr)pData, (Int32)dataSize);
             }
@@ -466,7 +466,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                 if (CiuRrhChannel == null)
                 {
                     VisaWrite("CHCARD:MODEM:WR? %d,", CiuChannel);
-                    VisaWrite("%d,", (Int32)reg);
+                    VisaWrite("%d,", reg);
                     VisaWrite("%d", (Int32)dataSize);
                 }
 
@@ -481,7 +481,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                     } 
                     else
                     {
-                        CiuRrhChannel.WriteModem((int)reg, data, 0, Convert.ToInt32(dataSize));
+                        CiuRrhChannel.WriteModem(reg, data, 0, Convert.ToInt32(dataSize));
                     }
    
                 }
@@ -494,7 +494,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Proxy
                     }
                     else
                     {
-                        CiuRrhChannel.WriteModem((int)reg, null, 0, 0);
+                        CiuRrhChannel.WriteModem(reg, null, 0, 0);
                     }
                 }
 
