@@ -40,7 +40,7 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
                 HeadPlatform.Platform.InstrumentServices.GetRhController(Id).ConfigureIfPort(RhIfPortConfig.Filter_504_2800, RhIfPortConfig.Filter_504_2800);
                 HeadPlatform.Platform.InstrumentServices.GetRhController(Id).ConfigureLoPort(RhLoPortConfig.Filter_23000_600_15000, RhLoPortConfig.Filter_23000_600_15000);
 
-                HwInfo hwRev = GetHwVersion();
+                HwInfo hwInfo = GetHwVersion();
 
                 // The as-cast gives null if the controller is not of type RhController_M1740A_1,
                 // and setting TriggerSource would then throw NullReferenceException.
@@ -50,9 +50,9 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
                     if (TriggerInfo.External)
                     {
                         // External trigger needs hardware revision 2 or later. GetHwVersion can
-                        // return null, and hwRev would then be dereferenced here.
-                        if (hwRev.HWRevision < 2)
-                            throw new InvalidOperationException($"External Trigger is not supported for this RRH HW version {hwRev.HardwareID}.{hwRev.HWRevision}");
+                        // return null, and hwInfo would then be dereferenced here.
+                        if (hwInfo.HWRevision < 2)
+                            throw new InvalidOperationException($"External Trigger is not supported for this RRH HW version {hwInfo.HardwareID}.{hwInfo.HWRevision}");
 
                         Logger.Debug("Setting External trigger");
                         forcedController.TriggerSource = RhTrigSource.External;
