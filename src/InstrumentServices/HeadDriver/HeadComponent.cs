@@ -625,12 +625,12 @@ namespace Keysight.InstrumentServices.HeadDriver
         {
             lock (this.headLock)
             {
-                uint hwVersion, fwVersion;
-                this.Driver.GetFirmware(out hwVersion, out fwVersion);
+                uint goldenVersion, productionVersion;
+                this.Driver.GetFirmware(out goldenVersion, out productionVersion);
 
-                // Hardware and firmware versions are written in hex and split by ';', for example
-                // 10 and 255 become "A;FF".
-                return string.Format("{0:X};{1:X}", hwVersion, fwVersion);
+                // The golden and production firmware versions are written in hex and split by ';',
+                // for example 10 and 255 become "A;FF".
+                return string.Format("{0:X};{1:X}", goldenVersion, productionVersion);
             }
         }
 
