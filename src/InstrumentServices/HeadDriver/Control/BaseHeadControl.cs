@@ -456,8 +456,6 @@ namespace Keysight.InstrumentServices.HeadDriver.Control
         public void SetTriggerDacThreshold(uint value)
         {
             Logger.Debug($"Setting {this} trigger DAC threshold value to {value}");
-            HeadPlatform.Platform.InstrumentServices.GetRhController(_headInst).SetTriggerDac(RhTrigDacType.DacA, value);
-
             UpdateTriggerDacThreshold(value);
         }
 
